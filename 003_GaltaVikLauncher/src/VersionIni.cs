@@ -75,9 +75,24 @@ namespace GaltaVikLauncher
                 return null;
             }
 
-            // Picks the greatest name by ordinal, case-insensitive order, which is not numeric:
-            // V10 sorts before V9, so V9 is chosen.
-            return versions.OrderByDescending(x => x, StringComparer.OrdinalIgnoreCase).First();
+            // Picks the newest version by the number after the V (V10 over V9, V1.0.10 over
+            // V1.0.9); names that do not parse as a version rank below those that do.
+            return versions.OrderByDescending(ParseVersionOrNull)
+                .ThenByDescending(x => x, StringComparer.OrdinalIgnoreCase)
+                .First();
+        }
+
+        private static Version ParseVersionOrNull(string dirName)
+        {
+            // System.Version needs two parts, so a bare number such as V10 is read as 10.0.
+            string text = dirName.Substring(1);
+            if (text.IndexOf('.') < 0)
+            {
+                text += ".0";
+            }
+
+            Version version;
+            return Version.TryParse(text, out version) ? version : null;
         }
 
         public static string ResolveExePath(string installRoot, string versionDirName)
