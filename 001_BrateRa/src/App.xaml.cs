@@ -166,7 +166,7 @@ namespace BrateRa
             MainWindow.Show();
         }
 
-        private static string TryGetPrefixedArg(string[] args, string prefix)
+        internal static string TryGetPrefixedArg(string[] args, string prefix)
         {
             if (args == null || string.IsNullOrEmpty(prefix)) return null;
             foreach (var a in args)

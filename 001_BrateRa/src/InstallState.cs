@@ -11,6 +11,7 @@ namespace BrateRa
         /// Order is the wizard's forward flow; Complete and Failed are both terminal.
         /// </summary>
         Welcome,        // 欢迎页面
+        Prepare,        // 准备安装（外层引擎启动中）
         Progress,       // 安装进度页面
         CleanupProgress, // 全盘清理进度页面
         Complete,       // 安装完成页面

@@ -281,7 +281,7 @@ namespace BrateRa
                     PipeSecurity ps = new PipeSecurity();
                     // Everyone gets read/write, so a process under a different account than the
                     // wizard can open the pipe.
-                    ps.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, BrateRa.Allow));
+                    ps.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
                     var pipe = new NamedPipeServerStream(PipeName,
                        PipeDirection.In,
                       1,
@@ -1503,7 +1503,7 @@ namespace BrateRa
             ulong needMB = needBytes / (1024 * 1024); // 转换为MB
             NeedSpace = needMB.ToString();
 
-            if (needMB < freeBytes)
+            if (needBytes < freeBytes)
             {
                 return true;
             }
