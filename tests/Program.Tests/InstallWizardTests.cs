@@ -108,6 +108,7 @@ namespace Program.Tests
             string root = TestSupport.NewTempDir();
             Directory.CreateDirectory(Path.Combine(root, "V1", "bin"));
             Directory.CreateDirectory(Path.Combine(root, "Data"));
+            Directory.CreateDirectory(Path.Combine(root, "Videos"));
             foreach (string name in new[] { "BaiyingInstaller.exe", "GaltaVikLauncher.exe", "version.ini", "galtavik.exe" })
                 File.WriteAllText(Path.Combine(root, name), "");
             File.WriteAllText(Path.Combine(root, "notes.txt"), "user file");
@@ -118,7 +119,7 @@ namespace Program.Tests
                 InstallFailureCleanup.RunCleanup(root, "安装超时", "INSTALL_TIMEOUT", (step, index, total) => steps++);
 
             Assert.Equal(5, steps);
-            Assert.Equal(new[] { "Data", "notes.txt" },
+            Assert.Equal(new[] { "Data", "Videos", "notes.txt" },
                 Directory.GetFileSystemEntries(root).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Null(Registry.CurrentUser.OpenSubKey(InstallFailureCleanup.ProductRegistrySubKey));
             Assert.True(ctx.InstallDirIncomplete);
@@ -159,6 +160,16 @@ namespace Program.Tests
                 File.ReadAllLines(Path.Combine(root, "version.ini")));
             Assert.Equal("V1", ReadVersionDir());
             Assert.False(ctx.InstallDirIncomplete);
+
+            // The shell had already moved Current and VersionDir on to V2 and cleared Pending.
+            Directory.CreateDirectory(Path.Combine(root, "V2"));
+            File.WriteAllText(Path.Combine(root, "version.ini"), "[Version]\r\nCurrent=V2\r\nPending=\r\n");
+            SetVersionDir("V2");
+            InstallFailureCleanup.RunUpgradeCleanup(root, "升级失败", "FILE_WRITE_FAILED", null, snapshot);
+            Assert.False(Directory.Exists(Path.Combine(root, "V2")));
+            Assert.True(File.Exists(Path.Combine(root, "V1", "galtavik.exe")));
+            Assert.Equal(new[] { "[Version]", "Current=V1", "Pending=" }, File.ReadAllLines(Path.Combine(root, "version.ini")));
+            Assert.Equal("V1", ReadVersionDir());
         }
 
         [Fact]

@@ -437,7 +437,8 @@ namespace BrateRa.Utils
             // The version dirs are resolved once, before any step runs, so delete_vnew and
             // restore_version_markers see the Pending and Current values from before
             // restore_version_markers rewrites version.ini.
-            ResolveUpgradeVersionDirs(installPath, out previousDir, out newDir);
+            ResolveUpgradeVersionDirs(installPath, arpSnapshot != null ? arpSnapshot.VersionDir : null,
+                out previousDir, out newDir);
             RollbackLog.Info("upgrade previous=" + previousDir + " new=" + newDir);
             if (arpSnapshot != null && arpSnapshot.HasAny)
             {
@@ -543,10 +544,10 @@ namespace BrateRa.Utils
         }
 
         /// <summary>
-        /// previous 取 version.ini Current（缺失时取注册表 VersionDir）；
+        /// previous 取升级前快照的 VersionDir（无快照时取 version.ini Current，再缺失时取注册表 VersionDir）；
         /// new 优先 version.ini Pending；若 Pending 已被清空，则取与 previous 不同的注册表 VersionDir，最后扫描 V* 目录兜底。
         /// </summary>
-        private static void ResolveUpgradeVersionDirs(string installPath, out string previousDir, out string newDir)
+        private static void ResolveUpgradeVersionDirs(string installPath, string savedVersionDir, out string previousDir, out string newDir)
         {
             previousDir = "";
             newDir = "";
@@ -573,8 +574,10 @@ namespace BrateRa.Utils
                 RollbackLog.Error("read version.ini", ex);
             }
 
-            // previous = 升级前 Current（ini 或注册表里的当前版本）
-            previousDir = EnsureVersionDirName(curFromIni);
+            // previous = 升级前版本：快照优先，因为 Current 与注册表可能已被安装脚本推进到新版本
+            previousDir = EnsureVersionDirName(savedVersionDir);
+            if (string.IsNullOrEmpty(previousDir))
+                previousDir = EnsureVersionDirName(curFromIni);
             if (string.IsNullOrEmpty(previousDir))
                 previousDir = EnsureVersionDirName(ReadRegistryVersionDir());
 
@@ -598,7 +601,7 @@ namespace BrateRa.Utils
                     {
                         string name = Path.GetFileName(sub);
                         if (string.IsNullOrEmpty(name)) continue;
-                        if (name[0] != 'V' && name[0] != 'v') continue;
+                        if (name.Length < 2 || (name[0] != 'V' && name[0] != 'v') || !char.IsDigit(name[1])) continue;
                         if (SameVersionDir(name, previousDir)) continue;
                         newDir = EnsureVersionDirName(name);
                         break;
@@ -1062,11 +1065,10 @@ namespace BrateRa.Utils
                 {
                     string name = Path.GetFileName(sub);
                     if (string.IsNullOrEmpty(name)) continue;
-                    // Subfolders whose names start with V or v, and the galtavik folder, are
+                    // Version folders (V or v followed by a digit), and the galtavik folder, are
                     // deleted recursively. Other subfolders are kept, and they keep the root alive
                     // below.
-                    if (name.StartsWith("V", StringComparison.OrdinalIgnoreCase)
-                        || name.StartsWith("v", StringComparison.OrdinalIgnoreCase)
+                    if ((name.Length >= 2 && (name[0] == 'V' || name[0] == 'v') && char.IsDigit(name[1]))
                         || string.Equals(name, "galtavik", StringComparison.OrdinalIgnoreCase))
                     {
                         TryDeleteDirectory(sub, ctx, installDirScoped: true);
