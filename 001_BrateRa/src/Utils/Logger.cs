@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -715,12 +716,17 @@ namespace BrateRa.Utils
         {
             try
             {
-                // The file is read with File.ReadAllLines while the writer is open. An exception
-                // there is caught and the fixed message is returned instead.
+                // The file is read with ReadWrite sharing, because the writer keeps it open. An
+                // exception is caught and the fixed message is returned instead.
                 if (File.Exists(_logFileName))
                 {
-                    var lines = File.ReadAllLines(_logFileName);
-                    int startLine = Math.Max(0, lines.Length - maxLines);
+                    var lines = new List<string>();
+                    using (var reader = new StreamReader(new FileStream(_logFileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    {
+                        string line;
+                        while ((line = reader.ReadLine()) != null) lines.Add(line);
+                    }
+                    int startLine = Math.Max(0, lines.Count - maxLines);
                     return string.Join(Environment.NewLine, lines.Skip(startLine));
                 }
             }
