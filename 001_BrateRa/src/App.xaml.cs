@@ -153,10 +153,11 @@ namespace BrateRa
                     LogHelper.Info($"安装程序PID: {_innoSetupPID}");
 
                     // A PID of zero or below means there is no outer engine to follow, so the
-                    // wizard runs without exit monitoring.
-                    if (_innoSetupPID > 0)
+                    // wizard runs without exit monitoring. If monitoring cannot start, the app is
+                    // already shutting down and no window is shown.
+                    if (_innoSetupPID > 0 && !StartMonitoringInnoProcess())
                     {
-                        StartMonitoringInnoProcess();
+                        return;
                     }
                 }
 
@@ -229,10 +230,10 @@ namespace BrateRa
                 {
                     var cmdLine = GetCommandLine(p.Id);
                     // The quoted executable path is removed so the remaining arguments can be
-                    // tested for a leading uninstall argument; if MainModule cannot be read, the
-                    // full command line is tested.
+                    // tested for a leading uninstall argument, with or without its / or - prefix;
+                    // if MainModule cannot be read, the full command line is tested.
                     try { cmdLine = cmdLine.Replace($"\"{p.MainModule.FileName}\"", "").Trim(); } catch { }
-                    if (!cmdLine.StartsWith(UninstallFirstArg, StringComparison.OrdinalIgnoreCase))
+                    if (!cmdLine.TrimStart('/', '-').StartsWith(UninstallFirstArg, StringComparison.OrdinalIgnoreCase))
                     {
                         if (TryActivateInstallerWindow(p)) hasOtherInstallWindow = true;
                     }
@@ -352,12 +353,14 @@ namespace BrateRa
         {
             using (var searcher = new System.Management.ManagementObjectSearcher(
                 $"SELECT CommandLine FROM Win32_Process WHERE ProcessId={pid}"))
+            using (var results = searcher.Get())
             {
-                foreach (var obj in searcher.Get())
+                foreach (var obj in results)
                 {
                     // Only the first result is used; an unknown PID or an unreadable command line
                     // gives an empty string, so callers' string checks never see null.
-                    return obj["CommandLine"]?.ToString() ?? string.Empty;
+                    using (obj)
+                        return obj["CommandLine"]?.ToString() ?? string.Empty;
                 }
                 return string.Empty;
             }
@@ -377,7 +380,7 @@ namespace BrateRa
         /// <summary>
         /// 开始监听Inno Setup进程
         /// </summary>
-        private void StartMonitoringInnoProcess()
+        private bool StartMonitoringInnoProcess()
         {
             try
             {
@@ -419,16 +422,19 @@ namespace BrateRa
                         Shutdown(0);
                     }));
                 };
+                return true;
             }
             catch (ArgumentException ex)
             {
                 LogHelper.Error($"StartMonitoringInnoProcess ArgumentException：{ex.Message}");
                 ShutdownExt();
+                return false;
             }
             catch (Exception ex)
             {
                 LogHelper.Error($"StartMonitoringInnoProcess Exception：{ex.Message}");
                 ShutdownExt();
+                return false;
             }
         }
         

@@ -41,7 +41,10 @@ namespace BrateRa
                     } 
                 }
             }
-            catch { }
+            catch (Exception e)
+            {
+                LogHelper.Warning($"Get Version Failed ,Message: {e.Message}");
+            }
             return string.Empty;
         }
 
