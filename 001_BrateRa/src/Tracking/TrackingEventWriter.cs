@@ -47,9 +47,7 @@ namespace BrateRa.Tracking
                 };
                 string line = JsonParser.ToJson(record);
 
-                string dir = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "GaltaVik", "BrateRa");
+                string dir = Path.Combine(Logger.GetGaltaVikLocalAppDataRoot(), "BrateRa");
                 lock (_lock)
                 {
                     Directory.CreateDirectory(dir);
