@@ -934,7 +934,7 @@ namespace BrateRa
             if (_isUpgrade)
             {
                 AgreementAccepted = true;
-                BtnNowInsatll_Click(null, null);
+                BtnNowInstall_Click(null, null);
             }
 
             LogHelper.Info($"Left：{Left}  Top:{Top} Width:{Width}  Height:{Height}");
@@ -1225,7 +1225,7 @@ namespace BrateRa
             ShutdownApp();
         }
 
-        private void BtnNowInsatll_Click(object sender, RoutedEventArgs e)
+        private void BtnNowInstall_Click(object sender, RoutedEventArgs e)
         {
             if (_isInstalling)
                 return;
