@@ -513,10 +513,10 @@ namespace BrateRa.Controls
                 // With composition off there is no DWM frame to extend, so no shadow is drawn.
                 if (compositionEnabled == 0) return;
 
-                int isCornerSquare = 2; // DWMNCRP_ENABLED
+                int ncRenderingPolicy = 2; // DWMNCRP_ENABLED
                 // Attribute 2 is DWMWA_NCRENDERING_POLICY; enabling non-client rendering is what
                 // lets DWM draw the shadow.
-                WinAPI.DwmSetWindowAttribute(hwnd, 2, ref isCornerSquare, sizeof(int));
+                WinAPI.DwmSetWindowAttribute(hwnd, 2, ref ncRenderingPolicy, sizeof(int));
 
                 WinAPI.MARGINS margins = new WinAPI.MARGINS
                 {

@@ -197,8 +197,8 @@ namespace BrateRa.Utils
             if (string.IsNullOrWhiteSpace(installPath)) return false;
             // Trailing separators are removed so that Path.Combine and Directory.Exists see one
             // form of the root.
-            string ip = installPath.Trim().TrimEnd('\\', '/');
-            if (!Directory.Exists(ip))
+            string root = installPath.Trim().TrimEnd('\\', '/');
+            if (!Directory.Exists(root))
                 return false;
             try
             {
@@ -206,7 +206,7 @@ namespace BrateRa.Utils
                 // installer fails fast.
                 if (!ArpUninstallPointsToShell())
                     return false;
-                string verIni = Path.Combine(ip, "version.ini");
+                string verIni = Path.Combine(root, "version.ini");
                 if (!File.Exists(verIni))
                     return false;
                 string verText = File.ReadAllText(verIni);
@@ -225,7 +225,7 @@ namespace BrateRa.Utils
                 }
                 if (!hasVersion)
                     return false;
-                return HasProductExeUnderRoot(ip);
+                return HasProductExeUnderRoot(root);
             }
             catch (Exception ex)
             {

@@ -63,7 +63,7 @@ namespace BrateRa.Utils
 
                 // Used only for logging. An empty environment shows as "test(default)", which
                 // matches the "test" fallback chosen below.
-                var envO = string.IsNullOrWhiteSpace(environment) ? "test(default)" : environment.Trim();
+                var environmentLabel = string.IsNullOrWhiteSpace(environment) ? "test(default)" : environment.Trim();
                 var paasNorm = (paasBaseUrl ?? string.Empty).Trim();
                 if (string.IsNullOrWhiteSpace(paasNorm))
                 {
@@ -77,7 +77,7 @@ namespace BrateRa.Utils
 
                 var url = BuildNotifyUrl(paasNorm, instanceId);
                 LogHelper.Info(
-                    "InstanceUninstallNotify: resolved environment=" + envO
+                    "InstanceUninstallNotify: resolved environment=" + environmentLabel
                     + " paasBaseUrl=" + paasNorm
                     + " instanceId=" + instanceId);
                 LogHelper.Info("InstanceUninstallNotify: GET " + url);
