@@ -298,7 +298,7 @@ namespace BrateRa
                     var reader = new StreamReader(pipe);
                     string cmd = reader.ReadLine();
                     LogHelper.Info("GetNamedPipeServer cmd:" + cmd);
-                    if(cmd == ("EXIT"))
+                    if (cmd == "EXIT")
                     {
                         this.Dispatcher.BeginInvoke((Action)(() =>
                         {
@@ -1171,15 +1171,14 @@ namespace BrateRa
         {
             try
             {
-                string rawUri = e.Uri != null ? e.Uri.AbsoluteUri : null;
-                if (rawUri == null)
+                string url = e.Uri != null ? e.Uri.AbsoluteUri : null;
+                if (url == null)
                 {
                     Hyperlink link = sender as Hyperlink;
                     if (link != null && link.NavigateUri != null)
-                        rawUri = link.NavigateUri.AbsoluteUri;
+                        url = link.NavigateUri.AbsoluteUri;
                 }
 
-                string url = rawUri;
                 if (string.IsNullOrWhiteSpace(url))
                 {
                     LogHelper.Error("OnAgreementRequestNavigate: missing NavigateUri", null);

@@ -305,10 +305,8 @@ namespace BrateRa.Controls
 
                 var movedMonitor = !string.IsNullOrEmpty(_lastScreenDevice)
                     && !string.Equals(_lastScreenDevice, dev, StringComparison.OrdinalIgnoreCase);
-                var left = _hostWindow.Left;
-                var top = _hostWindow.Top;
-                _lastLeft = left;
-                _lastTop = top;
+                _lastLeft = _hostWindow.Left;
+                _lastTop = _hostWindow.Top;
                 _lastScreenDevice = dev;
 
                 if (!movedMonitor)
