@@ -370,10 +370,10 @@ namespace BrateRa
         {
             if (Application.Current != null)
             {
-                Application.Current.Dispatcher.Invoke(new System.Action(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     Shutdown(1);
-                }));
+                });
             }
         }
         

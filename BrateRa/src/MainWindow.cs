@@ -1062,10 +1062,10 @@ namespace BrateRa
         {
             if (Application.Current != null)
             {
-                Application.Current.Dispatcher.Invoke((Action)(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     Application.Current.Shutdown();
-                }));
+                });
             }
         }
 
