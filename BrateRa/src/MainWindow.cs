@@ -266,7 +266,7 @@ namespace BrateRa
 
             Loaded += OnMainWindow_Loaded;
             Closed += OnMainWindow_Closed;
-            CloseButtonChanged += MainWindow_CloseButtonChanged;
+            CloseRequested += MainWindow_CloseRequested;
             this.SourceInitialized += OnMainWindow_SourceInitialized;
             
         }
@@ -305,7 +305,7 @@ namespace BrateRa
                             // EXIT closes the wizard only on the Complete page. During install,
                             // cleanup or failure it is ignored.
                             if (CurrentInstallState == InstallState.Complete)
-                                MainWindow_CloseButtonChanged(null, null);
+                                MainWindow_CloseRequested(null, null);
                         }));
                     }
 
@@ -1097,7 +1097,7 @@ namespace BrateRa
             }
         }
 
-        private void MainWindow_CloseButtonChanged(object sender, EventArgs e)
+        private void MainWindow_CloseRequested(object sender, EventArgs e)
         {
             // Close is ignored during install and cleanup, matching OnClosing, so the shell and
             // rollback are never left half done.

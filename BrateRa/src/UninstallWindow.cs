@@ -55,7 +55,7 @@ namespace BrateRa
             LogHelper.Info("UninstallWindow installRoot=" + _installRoot + " relocated=" + _isRelocated);
 
             DataContext = this;
-            CloseButtonChanged += UninstallWindow_CloseButtonChanged;
+            CloseRequested += UninstallWindow_CloseRequested;
         }
 
         private static string GetRunningExeDirectory()
@@ -187,7 +187,7 @@ namespace BrateRa
             }));
         }
 
-        private void UninstallWindow_CloseButtonChanged(object sender, EventArgs e)
+        private void UninstallWindow_CloseRequested(object sender, EventArgs e)
         {
             if (_isUninstalling)
                 return;

@@ -19,7 +19,7 @@ namespace BrateRa.Controls
     public class BaseWindow : Window
     {
         /// <summary>
-        /// Defaults to true; when false, Escape is ignored instead of raising CloseButtonChanged.
+        /// Defaults to true; when false, Escape is ignored instead of raising CloseRequested.
         /// </summary>
         public static readonly DependencyProperty IsCloseVisibleProperty =
             DependencyProperty.Register("IsCloseVisible", typeof(bool), typeof(BaseWindow),
@@ -40,7 +40,7 @@ namespace BrateRa.Controls
         /// Raised by both the close button and Escape; the window does not close itself, so a
         /// subscriber must decide what closing means.
         /// </summary>
-        public event EventHandler CloseButtonChanged;
+        public event EventHandler CloseRequested;
 
         static BaseWindow()
         {
@@ -203,9 +203,9 @@ namespace BrateRa.Controls
 
         private void OnCloseButton_Click(object sender, RoutedEventArgs e)
         {
-            if (this.CloseButtonChanged != null)
+            if (this.CloseRequested != null)
             {
-                CloseButtonChanged(this, EventArgs.Empty);
+                CloseRequested(this, EventArgs.Empty);
             }
         }
         #endregion
@@ -264,9 +264,9 @@ namespace BrateRa.Controls
                     return;
                 }
 
-                if (this.CloseButtonChanged != null)
+                if (this.CloseRequested != null)
                 {
-                    CloseButtonChanged(this, EventArgs.Empty);
+                    CloseRequested(this, EventArgs.Empty);
                 }
                 e.Handled = true;
             }

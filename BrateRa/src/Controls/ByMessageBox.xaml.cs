@@ -20,7 +20,7 @@ namespace BrateRa.Controls
                 WindowStartupLocation = WindowStartupLocation.CenterOwner;
             }
 
-            CloseButtonChanged += OnByMessageBox_CloseButtonChanged;
+            CloseRequested += OnByMessageBox_CloseRequested;
         }
 
         public void ShowMessageBox(string message, string okContent)
@@ -34,7 +34,7 @@ namespace BrateRa.Controls
             DialogResult = true;
         }
 
-        private void OnByMessageBox_CloseButtonChanged(object sender, EventArgs e)
+        private void OnByMessageBox_CloseRequested(object sender, EventArgs e)
         {
             DialogResult = false;
         }
