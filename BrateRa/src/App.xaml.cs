@@ -211,11 +211,11 @@ namespace BrateRa
                     {
                         try
                         {
-                            var onCmdLine = GetCommandLine(other.Id);
+                            var otherCmdLine = GetCommandLine(other.Id);
                             // Only processes whose command line contains the uninstall argument
                             // are treated as an existing uninstall wizard; the first one whose
                             // window can be activated ends the search.
-                            if (onCmdLine.IndexOf(UninstallFirstArg, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                            if (otherCmdLine.IndexOf(UninstallFirstArg, StringComparison.OrdinalIgnoreCase) < 0) continue;
                             if (TryActivateInstallerWindow(other)) break;
                         }
                         catch { }
@@ -366,7 +366,7 @@ namespace BrateRa
             }
         }
 
-        private void ShutdownExt()
+        private void ShutdownWithError()
         {
             if (Application.Current != null)
             {
@@ -427,13 +427,13 @@ namespace BrateRa
             catch (ArgumentException ex)
             {
                 LogHelper.Error($"StartMonitoringInnoProcess ArgumentException：{ex.Message}");
-                ShutdownExt();
+                ShutdownWithError();
                 return false;
             }
             catch (Exception ex)
             {
                 LogHelper.Error($"StartMonitoringInnoProcess Exception：{ex.Message}");
-                ShutdownExt();
+                ShutdownWithError();
                 return false;
             }
         }
